@@ -1,0 +1,9 @@
+namespace WebServiceProxies
+{
+    /// <summary>
+    /// A tree's project on the AMT server.
+    /// </summary>
+    public class FtmSyncProject
+    {
+    }
+}
