@@ -99,7 +99,7 @@ namespace FTM.Sync.Tests
         /// </summary>
         protected T Query<T>(Func<MediaManager, T> query)
         {
-            var database = new FTM.Data.DF.Sync.SyncManager(Path.ChangeExtension(TreePath, ".sync"));
+            var database = new FTM.Data.DF.Sync.SyncManager(Manager.DatabasePath);
             try
             {
                 return query(new MediaManager(database.Open(false)));
