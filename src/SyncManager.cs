@@ -370,7 +370,8 @@ namespace FTM.Sync.Composite
                 lock (_mediaLocker)
                 {
                     var mediaEntityLocal = mediaManager.GetMediaItemsToRetry(mediaEntity.Id);
-                    // No null check here, unlike the download path.
+                    if (mediaEntityLocal == null)
+                        continue;
                     if ((mediaEntityLocal.Status == MediaStatus.Pending) ||
                         (mediaEntityLocal.Status == MediaStatus.Copying))
                     {
@@ -383,9 +384,12 @@ namespace FTM.Sync.Composite
                             // held by this instance.
                             MediaWorker mediaUploadWorker = new MediaWorker((transService != null) ? transService : transferService, null,
                                 () => IsSyncAvailable, dataProvider);
-                            var mediaUploadInfo = MediaUploadInfos?.FirstOrDefault(x => x.FtmMediaId == mediaEntity.Id);
-                            mediaQueue.AddCommandToQueue(new UploadMediaCommand(mediaUploadWorker, mediaEntity, mediaManager,
-                                mediaUploadInfo?.WatermarkOptions));
+                            var mediaUploadInfo = MediaUploadInfos?.FirstOrDefault(x => x.FtmMediaId == mediaEntity.FtmMediaId);
+                            lock (mediaQueueLocker)
+                            {
+                                mediaQueue?.AddCommandToQueue(new UploadMediaCommand(mediaUploadWorker, mediaEntity, mediaManager,
+                                    mediaUploadInfo?.WatermarkOptions));
+                            }
                         }
                     }
 
@@ -406,7 +410,8 @@ namespace FTM.Sync.Composite
 
         /// <summary>
         /// Completion callback for the asynchronous retry. EndInvoke must be called, and any
-        /// exception from DoRetryItems is swallowed here so it cannot escape the pool thread.
+        /// exception from DoRetryItems is logged and swallowed here so it cannot escape the pool
+        /// thread.
         /// </summary>
         private static void DoNothingCallBack(IAsyncResult result)
         {
@@ -415,8 +420,9 @@ namespace FTM.Sync.Composite
             {
                 caller.EndInvoke(result);
             }
-            catch (Exception)
+            catch (Exception error)
             {
+                MediaSyncLog.AddLogEntry(error, "Retrying media failed");
             }
 
         }
@@ -645,6 +651,8 @@ namespace FTM.Sync.Composite
                             lock (_mediaLocker)
                             {
                                 var mediaEntityLocal = mediaManager.GetMediaItemsToRetry(mediaEntity.Id);
+                                if (mediaEntityLocal == null)
+                                    continue;
                                 // The stored status decides, not the status in the list, since a
                                 // concurrent path may have changed it since the list was read.
                                 if ((mediaEntityLocal.Status == MediaStatus.Pending) ||
@@ -664,9 +672,12 @@ namespace FTM.Sync.Composite
                                         MediaWorker mediaUploadWorker = new MediaWorker(transferService, locatorService, () => IsSyncAvailable, dataProvider);
                                         // Watermark options come from the last upload list passed
                                         // in. With no list or no match, null is passed.
-                                        var mediaUploadInfo = MediaUploadInfos?.FirstOrDefault(x => x.FtmMediaId == mediaEntityLocal.Id);
-                                        mediaQueue.AddCommandToQueue(new UploadMediaCommand(mediaUploadWorker, mediaEntity,
-                                            mediaManager, mediaUploadInfo?.WatermarkOptions));
+                                        var mediaUploadInfo = MediaUploadInfos?.FirstOrDefault(x => x.FtmMediaId == mediaEntityLocal.FtmMediaId);
+                                        lock (mediaQueueLocker)
+                                        {
+                                            mediaQueue?.AddCommandToQueue(new UploadMediaCommand(mediaUploadWorker, mediaEntity,
+                                                mediaManager, mediaUploadInfo?.WatermarkOptions));
+                                        }
                                     }
 
                                 }
@@ -676,7 +687,10 @@ namespace FTM.Sync.Composite
                         
                     }
                     else
+                    {
+                        publishProgress = true;
                         return;
+                    }
                 }
 
 
@@ -908,8 +922,10 @@ namespace FTM.Sync.Composite
                             lock (_mediaLocker)
                             {
                                 var mediaEntityLocal = mediaDownloadManager.GetMediaItemsToRetry(mediaEntity.Id);
-                                // The stored status must still match. Otherwise the item is
-                                // skipped without being queued.
+                                // The stored status must still match. Otherwise the item, or one
+                                // no longer stored, is skipped without being queued.
+                                if (mediaEntityLocal == null)
+                                    continue;
                                 if ((mediaEntityLocal.Status == MediaStatus.DownloadError) ||
                                     (mediaEntityLocal.Status == MediaStatus.NotFound))
                                 {
@@ -952,6 +968,8 @@ namespace FTM.Sync.Composite
                             lock (_mediaLocker)
                             {
                                 var mediaEntityLocal = mediaUploadManager.GetMediaItemsToRetry(mediaEntity.Id);
+                                if (mediaEntityLocal == null)
+                                    continue;
                                 if ((mediaEntityLocal.Status == MediaStatus.Pending) ||
                                     (mediaEntityLocal.Status == MediaStatus.UploadError) ||
                                     (mediaEntityLocal.Status == MediaStatus.Copying))
@@ -965,9 +983,12 @@ namespace FTM.Sync.Composite
                                     if (mediaEntityLocal.AMTId.GetValueOrDefault(Guid.Empty) == Guid.Empty)
                                     {
                                         MediaWorker mediaUploadWorker = new MediaWorker(transferService, locatorService, () => IsSyncAvailable, dataProvider);
-                                        var mediaUploadInfo = MediaUploadInfos?.FirstOrDefault(x => x.FtmMediaId == mediaEntityLocal.Id);
-                                        mediaQueue.AddCommandToQueue(new UploadMediaCommand(mediaUploadWorker, mediaEntity,
-                                            mediaUploadManager, mediaUploadInfo?.WatermarkOptions));
+                                        var mediaUploadInfo = MediaUploadInfos?.FirstOrDefault(x => x.FtmMediaId == mediaEntityLocal.FtmMediaId);
+                                        lock (mediaQueueLocker)
+                                        {
+                                            mediaQueue?.AddCommandToQueue(new UploadMediaCommand(mediaUploadWorker, mediaEntity,
+                                                mediaUploadManager, mediaUploadInfo?.WatermarkOptions));
+                                        }
                                     }
 
                                 }
@@ -977,7 +998,10 @@ namespace FTM.Sync.Composite
                     }
                 }
                 else
+                {
+                    publishProgress = true;
                     return;
+                }
             }
 
             publishProgress = true;

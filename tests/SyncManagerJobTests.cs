@@ -4,9 +4,12 @@ namespace FTM.Sync.Tests
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using FTM.Connectivity;
     using FTM.Data.DF.Sync.DataObjects;
+    using FTM.Services;
     using FTM.Shared;
+    using FTM.Shared.Interfaces;
     using FTM.Sync.Composite;
     using WebServiceProxies;
     using Xunit;
@@ -45,11 +48,12 @@ namespace FTM.Sync.Tests
         {
             Manager.FinalizeUploadMediaTask += (sender, e) => Record("file uploads");
             Manager.AllSyncMediaCompleted += (sender, e) => Record("completed");
+            var transferService = new WatermarkRecorder(StoreFolder);
             var uploads = new[] { Source("a.jpg"), Source("b.png") }
-                .Select((path, i) => new MediaUploadInfo { LocalFilePath = path, FtmMediaId = i + 1 }).ToList();
+                .Select((path, i) => new MediaUploadInfo { LocalFilePath = path, FtmMediaId = i + 11, WatermarkOptions = new Watermark() }).ToList();
 
 #pragma warning disable CS0618 // the program still uploads through it
-            Manager.AddMediaToUpload(uploads, null);
+            Manager.AddMediaToUpload(uploads, transferService);
 #pragma warning restore CS0618
 
             WaitUntil(() => Last() == "completed" && Query(manager => manager.GetMediaItemsThatAreUploaded().Count) == 2);
@@ -58,6 +62,7 @@ namespace FTM.Sync.Tests
             var amtIds = Query(manager => manager.GetMediaItemsThatAreUploaded())
                 .Select(entity => entity.AMTId + Path.GetExtension(entity.Path)).OrderBy(name => name);
             Assert.Equal(stored, amtIds);
+            Assert.All(uploads, upload => Assert.Same(upload.WatermarkOptions, transferService.Watermarks[upload.LocalFilePath]));
         }
 
         [Fact]
@@ -167,6 +172,37 @@ namespace FTM.Sync.Tests
             WaitUntil(() => Count("downloaded " + path) == 1);
             Assert.Equal("media", File.ReadAllText(path));
             Assert.Empty(Manager.GetFailedMedia());
+        }
+
+        /// <summary>
+        /// The AMT transfer stand-in, keeping the watermark options each file was uploaded with.
+        /// </summary>
+        private sealed class WatermarkRecorder : ITransferService
+        {
+            private readonly AmtTransferService transferService;
+
+            public WatermarkRecorder(string mediaStoreDirectory)
+            {
+                transferService = new AmtTransferService(mediaStoreDirectory);
+                Watermarks = new Dictionary<string, IWatermarkOptions>();
+            }
+
+            public Dictionary<string, IWatermarkOptions> Watermarks { get; private set; }
+
+            public void DownloadFile(string url, string localFilePath, CancellationToken cancellationToken)
+            {
+                throw new NotSupportedException();
+            }
+
+            public Guid UploadFile(string localFilePath, IWatermarkOptions watermarkOptions)
+            {
+                Watermarks[localFilePath] = watermarkOptions;
+                return transferService.UploadFile(localFilePath, watermarkOptions);
+            }
+        }
+
+        private sealed class Watermark : IWatermarkOptions
+        {
         }
     }
 }

@@ -88,5 +88,24 @@ namespace FTM.Sync.Tests
 
             Assert.Equal(MediaStatus.Downloading, Query(manager => manager.GetMediaItemsToRetry(failed[0].Id).Status));
         }
+
+        [Theory]
+        [InlineData(MediaStatus.NotFound)]
+        [InlineData(MediaStatus.UploadError)]
+        public void RetryMediaItems_GoesOnPastAnItemNoLongerStored(MediaStatus goneStatus)
+        {
+            Store(1, goneStatus, false);
+            Store(1, MediaStatus.Copying, true);
+            var items = Query(manager => new List<MediaEntity> { manager.GetMediaItemsToRetry(1), manager.GetMediaItemsToRetry(2) });
+            Query(manager =>
+            {
+                manager.RemoveMediaItem(items[0]);
+                return 0;
+            });
+
+            Manager.RetryMediaItems(items);
+
+            Assert.Equal(MediaStatus.Uploading, Query(manager => manager.GetMediaItemsToRetry(2).Status));
+        }
     }
 }
